@@ -47,10 +47,10 @@ namespace TrialSpawnGuard
             // The options menu asks for the mod name under this key, so it resolves to string 0,
             // the same as token 0.
             Tokens.Add(ModNameToken,0);
-            // Upper-casing under the Turkish culture turns the dotted i into a dotless capital,
+            // Upper-casing the guid under the Turkish culture turns its i into a dotted capital,
             // which gives a different key. Registering that form too lets the name resolve when
             // the key was built under that culture.
-            Tokens.Add("RISK_OF_OPTIONS.local.trialspawnguard.mod_list_button.name".ToUpper(CultureInfo.GetCultureInfo("tr")),0);
+            Tokens.Add("RISK_OF_OPTIONS.local.trialspawnguard.MOD_LIST_BUTTON.NAME".ToUpper(CultureInfo.GetCultureInfo("tr")),0);
             ModSettingsManager.SetModDescriptionToken(Token(2),"local.trialspawnguard","Trial Spawn Guard");
             using(var icon=assembly.GetManifestResourceStream("TrialSpawnGuard.icon.png"))
             using(var memory=new MemoryStream())

@@ -1,0 +1,8 @@
+// Stand-in for the one member of HarmonyX that the served Lib.Harmony lacks; it hands on to Lib.Harmony.
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
