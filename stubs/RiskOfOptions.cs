@@ -12,7 +12,7 @@ namespace RiskOfOptions
     {
         public sealed class Mod
         {
-            public string name, descriptionToken;
+            public string descriptionToken;
             public Sprite icon;
             public readonly List<(CheckBoxOption option, string nameToken, string descriptionToken)> options = new();
         }
@@ -24,18 +24,13 @@ namespace RiskOfOptions
         /// </summary>
         public static string NameToken(string modGuid) => ("RISK_OF_OPTIONS." + modGuid + ".MOD_LIST_BUTTON.NAME").ToUpper();
 
-        private static Mod For(string modGuid, string modName)
-        {
-            if (!mods.TryGetValue(modGuid, out var mod)) mods[modGuid] = mod = new Mod();
-            mod.name = modName;
-            return mod;
-        }
+        private static Mod For(string modGuid) => mods.TryGetValue(modGuid, out var mod) ? mod : mods[modGuid] = new Mod();
 
         public static void AddOption(CheckBoxOption option, string modGuid, string modName, string nameToken, string descriptionToken) =>
-            For(modGuid, modName).options.Add((option, nameToken, descriptionToken));
+            For(modGuid).options.Add((option, nameToken, descriptionToken));
         public static void SetCategoryNameToken(string modGuid, CheckBoxOption option, string token) => option.categoryToken = token;
-        public static void SetModDescriptionToken(string token, string modGuid, string modName) => For(modGuid, modName).descriptionToken = token;
-        public static void SetModIcon(Sprite sprite, string modGuid, string modName) => For(modGuid, modName).icon = sprite;
+        public static void SetModDescriptionToken(string token, string modGuid, string modName) => For(modGuid).descriptionToken = token;
+        public static void SetModIcon(Sprite sprite, string modGuid, string modName) => For(modGuid).icon = sprite;
     }
 }
 

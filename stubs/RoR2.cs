@@ -276,17 +276,10 @@ namespace RoR2
     public class TrialController : MonoBehaviour
     {
         public TrialVariantEventRelay[] trialVariants;
-        public int variantIndex = -1;
-        public int NetworkvariantIndex
-        {
-            get => variantIndex;
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            set
-            {
-                variantIndex = value;
-                trialVariants[value].OnVariantChosen();
-            }
-        }
+        /// <summary>
+        /// Choosing a variant tells its relay.
+        /// </summary>
+        public int NetworkvariantIndex { [MethodImpl(MethodImplOptions.NoInlining)] set => trialVariants[value].OnVariantChosen(); }
     }
 
     public class TrialVariantEventRelay : MonoBehaviour

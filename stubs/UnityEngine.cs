@@ -105,20 +105,17 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture;
-        public Rect rect;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
     }
 
     public struct Rect
     {
-        public float x, y, width, height;
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Rect(float x, float y, float width, float height) { }
     }
 
     public struct Vector2
     {
-        public float x, y;
-        public Vector2(float x, float y) { this.x = x; this.y = y; }
+        public Vector2(float x, float y) { }
     }
 
     public static class JsonUtility
