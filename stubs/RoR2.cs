@@ -180,7 +180,7 @@ namespace RoR2
 
     public class DirectorCore : MonoBehaviour
     {
-        public enum MonsterSpawnDistance { Standard, Close, Far }
+        public enum MonsterSpawnDistance { Standard }
         public static DirectorCore instance;
         private void Awake() => instance = this;
         [MethodImpl(MethodImplOptions.NoInlining)]
