@@ -9,9 +9,9 @@ using UnityEngine.SceneManagement;
 namespace TrialSpawnGuard
 {
     [HarmonyPatch(typeof(TrialController),"set_NetworkvariantIndex")]
-    internal static class VariantIndexPatch{ [HarmonyPrefix][HarmonyPriority(800)] private static void Prefix(TrialController __instance,int value){if(value>=0&&value<__instance.trialVariants.Length)Plugin.InspectVariant(__instance.trialVariants[value]);} }
+    internal static class VariantIndexPatch{ [HarmonyPrefix][HarmonyPriority(Priority.First)] private static void Prefix(TrialController __instance,int value){if(value>=0&&value<__instance.trialVariants.Length)Plugin.InspectVariant(__instance.trialVariants[value]);} }
     [HarmonyPatch(typeof(TrialVariantEventRelay),"OnVariantChosen")]
-    internal static class VariantPatch{ [HarmonyPrefix][HarmonyPriority(800)] private static void Prefix(TrialVariantEventRelay __instance){Plugin.InspectVariant(__instance);} }
+    internal static class VariantPatch{ [HarmonyPrefix][HarmonyPriority(Priority.First)] private static void Prefix(TrialVariantEventRelay __instance){Plugin.InspectVariant(__instance);} }
     [HarmonyPatch(typeof(RoR2.Quests.QuestRunner),"SetNewQuest")]
     internal static class QuestPatch{ private static void Prefix(RoR2.Quests.QuestRunner __instance,RoR2.Quests.BaseQuest newQuest){if(newQuest!=null)Plugin.Activate(newQuest.GetType(),__instance.gameObject.scene,"quest scheduled");} }
     [HarmonyPatch]
@@ -25,7 +25,7 @@ namespace TrialSpawnGuard
         private static void Prefix(RoR2.Quests.BaseQuest __instance){Plugin.Activate(__instance.GetType(),SceneManager.GetActiveScene(),"quest entered");QuotaSync.Apply(__instance);}
     }
     [HarmonyPatch(typeof(CombatDirector),"get_finalMonsterCardsSelection")]
-    internal static class PoolPatch{ [HarmonyPostfix][HarmonyPriority(0)] private static void Postfix(CombatDirector __instance,ref WeightedSelection<DirectorCard> __result){if(SpawnPolicy.Protect(__instance))__result=SpawnPolicy.Filter(__result);} }
+    internal static class PoolPatch{ [HarmonyPostfix][HarmonyPriority(Priority.Last)] private static void Postfix(CombatDirector __instance,ref WeightedSelection<DirectorCard> __result){if(SpawnPolicy.Protect(__instance))__result=SpawnPolicy.Filter(__result);} }
     [HarmonyPatch(typeof(CombatDirector),"PrepareNewMonsterWave")]
     internal static class WavePatch
     {
