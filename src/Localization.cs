@@ -50,8 +50,8 @@ namespace TrialSpawnGuard
             // Upper-casing the guid under the Turkish culture turns its i into a dotted capital,
             // which gives a different key. Registering that form too lets the name resolve when
             // the key was built under that culture.
-            Tokens.Add("RISK_OF_OPTIONS.local.trialspawnguard.MOD_LIST_BUTTON.NAME".ToUpper(CultureInfo.GetCultureInfo("tr")),0);
-            ModSettingsManager.SetModDescriptionToken(Token(2),"local.trialspawnguard","Trial Spawn Guard");
+            Tokens.Add(("RISK_OF_OPTIONS."+Plugin.Guid+".MOD_LIST_BUTTON.NAME").ToUpper(CultureInfo.GetCultureInfo("tr")),0);
+            ModSettingsManager.SetModDescriptionToken(Token(2),Plugin.Guid,"Trial Spawn Guard");
             using(var icon=assembly.GetManifestResourceStream("TrialSpawnGuard.icon.png"))
             using(var memory=new MemoryStream())
             {
@@ -61,7 +61,7 @@ namespace TrialSpawnGuard
                 // below uses the loaded width and height.
                 if(!iconTexture.LoadImage(memory.ToArray())) throw new InvalidDataException("Invalid mod icon.");
                 iconSprite=Sprite.Create(iconTexture,new Rect(0,0,iconTexture.width,iconTexture.height),new Vector2(.5f,.5f));
-                ModSettingsManager.SetModIcon(iconSprite,"local.trialspawnguard","Trial Spawn Guard");
+                ModSettingsManager.SetModIcon(iconSprite,Plugin.Guid,"Trial Spawn Guard");
             }
         }
         internal static bool TryGet(string token,string language,out string value)

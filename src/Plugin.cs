@@ -65,7 +65,7 @@ namespace TrialSpawnGuard
                 SceneManager.activeSceneChanged+=SceneChanged;
                 Run.onRunDestroyGlobal+=RunDestroyed;
                 RoR2Application.onLoad+=OnGameLoaded;
-                Logger.LogInfo("Trial Spawn Guard 0.3.0 ready. Task-scoped server rules; Honor state is never changed.");
+                Logger.LogInfo("Trial Spawn Guard "+Version+" ready. Task-scoped server rules; Honor state is never changed.");
             }
             catch(Exception error)
             {
