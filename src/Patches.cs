@@ -61,7 +61,7 @@ namespace TrialSpawnGuard
         private static void Finalizer(CombatDirector __instance,bool? __state){if(__state.HasValue&&__instance)halcyon.SetValue(__instance,__state.Value);}
     }
     [HarmonyPatch(typeof(DirectorCore),nameof(DirectorCore.TrySpawnObject))]
-    internal static class RequestPatch{ private static void Prefix(DirectorSpawnRequest directorSpawnRequest){var request=directorSpawnRequest;if(!Plugin.Active||request==null||!(request.spawnCard is CharacterSpawnCard))return;if(Plugin.Hostile(Plugin.TeamFor(request.spawnCard.prefab,request.teamIndexOverride,request.summonerBodyObject)))request.spawnCard=SpawnPolicy.SafeCard(request.spawnCard);} }
+    internal static class RequestPatch{ private static void Prefix(DirectorSpawnRequest directorSpawnRequest){if(!Plugin.Active||directorSpawnRequest==null||!(directorSpawnRequest.spawnCard is CharacterSpawnCard))return;if(Plugin.Hostile(Plugin.TeamFor(directorSpawnRequest.spawnCard.prefab,directorSpawnRequest.teamIndexOverride,directorSpawnRequest.summonerBodyObject)))directorSpawnRequest.spawnCard=SpawnPolicy.SafeCard(directorSpawnRequest.spawnCard);} }
     [HarmonyPatch(typeof(MasterSummon),"Perform")]
     internal static class SummonPatch{ private static void Prefix(MasterSummon __instance){if(!Plugin.Active||!Plugin.Hostile(Plugin.TeamFor(__instance.masterPrefab,__instance.teamIndexOverride,__instance.summonerBodyObject)))return;if(!SpawnPolicy.Suitable(__instance.masterPrefab,false)){Plugin.Trace("SUMMON_REPLACE "+(__instance.masterPrefab?__instance.masterPrefab.name:"null"));__instance.masterPrefab=SpawnPolicy.FallbackMaster();__instance.loadout=null;}} }
     [HarmonyPatch]

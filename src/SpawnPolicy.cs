@@ -174,10 +174,9 @@ static class SpawnPolicy
         if (!Protect(director)) return;
         if (replaceCard)
         {
-            object current=currentCard.GetValue(director);
             // Swaps a current card that did not come from here or still carries elite settings;
             // generated cards without elite settings are left in place.
-            if (current is DirectorCard card && (!generated.Contains(card.GetSpawnCard()) || card.isExclusivelyElite || card.eliteDef))
+            if (currentCard.GetValue(director) is DirectorCard card && (!generated.Contains(card.GetSpawnCard()) || card.isExclusivelyElite || card.eliteDef))
                 currentCard.SetValue(director,SafeDirectorCard(card));
         }
         if (!Plugin.SuppressElites) return;
