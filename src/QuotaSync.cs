@@ -34,14 +34,14 @@ static class QuotaSync
     internal static int Get(BaseQuest quest)
     {
         if (quest is TrialQuestSurvivorMonstersOffMap offMap) return offMap.killQuota;
-        if (quest is TrialQuestSurvivorMonstersIntoRifts into) return into.killsRequired;
+        if (quest is TrialQuestSurvivorMonstersIntoRifts intoRifts) return intoRifts.killsRequired;
         return 0;
     }
 
     private static void Set(BaseQuest quest,int quota)
     {
         if (quest is TrialQuestSurvivorMonstersOffMap offMap) offMap.killQuota = quota;
-        if (quest is TrialQuestSurvivorMonstersIntoRifts into) into.killsRequired = quota;
+        if (quest is TrialQuestSurvivorMonstersIntoRifts intoRifts) intoRifts.killsRequired = quota;
     }
 
     internal static void Apply(BaseQuest quest)
